@@ -32,6 +32,10 @@ static class Program
             {
                 Console.WriteLine($"bad argument for {a[0]}: {e.Message}");
             }
+            catch (NullReferenceException)
+            {
+                Console.WriteLine($"{a[0]}: nothing to do that on here (start a run first?)");
+            }
         }
     }
 
@@ -152,7 +156,7 @@ static class Program
         {
             string d = c.GetType().Name;
             if (c is Renderer r && r.sharedMaterial != null)
-                d += $"(colour {r.sharedMaterial.color}, emission {r.sharedMaterial.GetColor("_EmissionColor")})";
+                d += $"(colour {r.sharedMaterial.color}" + (r.sharedMaterial.HasProperty("_EmissionColor") ? $", emission {r.sharedMaterial.GetColor("_EmissionColor")})" : ")");
             if (c is ParticleSystem ps) d += $"(emitting {Show(ps.isEmitting)}, rate {Show(ps.emission.rateOverTime.constant)})";
             if (c is Light l) d += $"(colour {l.color})";
             if (c is TMP_Text txt) d += $"(\"{txt.text.Replace("\n", "\\n")}\")";
