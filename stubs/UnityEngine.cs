@@ -53,14 +53,12 @@ namespace UnityEngine
             SceneManagement.SceneManager.Raise(new SceneManagement.Scene { name = name });
         }
 
-        /// <summary>A new world, as a new start of the game: every object goes, time starts again.</summary>
+        /// <summary>A new world, as a new start of the game: every object and scene handler goes (the clock runs on).</summary>
         public static void Reset()
         {
             foreach (GameObject go in Roots) Kill(go);
             Flush();
             SceneManagement.SceneManager.Clear();
-            Time.time = Time.deltaTime = 0f;
-            Time.frameCount = 0;
             Labels.Clear();
             SceneName = "";
         }
