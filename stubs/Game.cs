@@ -178,7 +178,7 @@ public class PhysGrabber : MonoBehaviour
     public float throwStrength = 1f;
 }
 
-/// <summary>The local player's body: falls under gravity to the ground (y = 0), hurt by hard landings.</summary>
+/// <summary>The local player's body: falls under gravity to the ground (y = 0), hurt by hard landings, stopped by walls.</summary>
 public class PlayerController : MonoBehaviour
 {
     public static PlayerController instance;
@@ -220,7 +220,11 @@ public class PlayerController : MonoBehaviour
         }
         else if (antiGravityTimer > 0f) velocity = velocity * (1f - dt);
         else velocity += Vector3.down * 9.81f * dt;
-        Vector3 p = transform.position + velocity * dt;
+        Vector3 step = velocity * dt;
+        // A wall (a box within the step and the body's 0.3 m, at chest height) stops the body.
+        if (Physics.RaycastAll(transform.position + Vector3.up, step, step.magnitude + 0.3f, ~0, QueryTriggerInteraction.Ignore)
+                .Any(h => !h.collider.transform.IsChildOf(transform))) step = velocity = Vector3.zero;
+        Vector3 p = transform.position + step;
         if (p.y <= 0f && velocity.y <= 0f)
         {
             if (velocity.y < -8f) GetComponent<PlayerHealth>().Hurt(Mathf.RoundToInt((-velocity.y - 8f) * 5f), false);
@@ -396,6 +400,7 @@ public static class Game
             ShopItem(prefabs, "Item Health Pack Small", "Petite trousse de soin", 2f, 3f, null, new Color(1f, 0.2f, 0.2f)),
         })
             stats.itemDictionary[item.name] = item;
+        stats.itemDictionary["Item Orb Zero Gravity"].prefab.Prefab.AddComponent<ParticleSystem>().Stop(); // its glow, off until used
         Load(RunManager.Stage.Menu);
     }
 

@@ -766,11 +766,13 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public Material[] sharedMaterials { get; set; } = new Material[0];
+        Material[] mats = new Material[0];
+        /// <summary>A copy of the renderer's list, as Unity hands out; set it back to change it.</summary>
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
         public Material sharedMaterial
         {
-            get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
-            set => sharedMaterials = new[] { value };
+            get => mats.Length > 0 ? mats[0] : null;
+            set => mats = new[] { value };
         }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
