@@ -62,7 +62,15 @@ namespace Photon.Realtime
     public class LoadBalancingClient
     {
         public event Action<EventData> EventReceived;
-        internal void Deliver(EventData ev) => EventReceived?.Invoke(ev);
+        /// <summary>Each handler in turn; one that throws is logged, as the engine logs a failing callback.</summary>
+        internal void Deliver(EventData ev)
+        {
+            foreach (Action<EventData> handler in EventReceived?.GetInvocationList() ?? new Delegate[0])
+            {
+                try { handler(ev); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
     }
 }
 
