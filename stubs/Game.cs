@@ -24,7 +24,7 @@ public static class SemiFunc
     public static void StatSetRunCurrency(int value) => StatsManager.instance.runCurrency = value;
     public static bool InputDown(InputKey key) => key == InputKey.Use && Time.frameCount == useDownFrame;
     public static bool InputHold(InputKey key) =>
-        key == InputKey.Use && (Time.frameCount == useDownFrame || (Time.frameCount > useDownFrame && Time.time <= useUntil));
+        key == InputKey.Use && (Time.frameCount == useDownFrame || (Time.frameCount > useDownFrame && Time.time <= useUntil + Time.deltaTime * 0.5f));
     public static PlayerAvatar PlayerGetFromName(string name) =>
         GameDirector.instance == null ? null : GameDirector.instance.PlayerList.FirstOrDefault(p => p != null && p.playerName == name);
 }

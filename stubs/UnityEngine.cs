@@ -25,7 +25,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = dt;
-            Time.time += dt;
+            Time.clock += dt;
             foreach (MonoBehaviour b in behaviours.ToList())
                 if (b.on && !b.started) { b.started = true; Call(b, "Start"); }
             foreach (MonoBehaviour b in behaviours.ToList())
@@ -36,11 +36,11 @@ namespace UnityEngine
             Flush();
         }
 
-        /// <summary>Runs frames until the given game time has passed.</summary>
+        /// <summary>Runs 60 frames a second until the given game time has passed.</summary>
         public static void Run(float seconds)
         {
-            float end = Time.time + seconds - 0.0001f;
-            while (Time.time < end) Frame();
+            double end = Time.clock + seconds - 0.5 / 60.0;
+            while (Time.clock < end) Frame();
         }
 
         /// <summary>Destroys every object that is not kept across loads, builds the new scene and raises sceneLoaded.</summary>
@@ -646,7 +646,9 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
+        /// <summary>Kept in double so that a long run does not drift off its frame times.</summary>
+        internal static double clock;
+        public static float time => (float)clock;
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
