@@ -25,7 +25,8 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = dt;
-            Time.time += dt;
+            Time.clock += dt; // kept in double, as the engine does, so long runs do not drift
+            Time.time = (float)Time.clock;
             foreach (MonoBehaviour b in behaviours.ToList())
                 if (b.on && !b.started) { b.started = true; Call(b, "Start"); }
             foreach (MonoBehaviour b in behaviours.ToList())
@@ -646,6 +647,7 @@ namespace UnityEngine
 
     public static class Time
     {
+        internal static double clock;
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }

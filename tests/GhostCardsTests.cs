@@ -33,6 +33,7 @@ public class GhostCardsTests
         Assert.Equal((byte)151, sent.code);
         Assert.Equal(ReceiverGroup.All, sent.receivers);
         Assert.Equal("Alice", ((object[])sent.content)[1]);
+        Engine.Run(0.5f);
         Assert.Contains($"Alice (fantôme) a lancé : {first}  —  ", World.Screen);
         Assert.Contains("Fantôme : nouvelles cartes dans 45 s", World.Screen);
         Engine.Run(45.1f);
