@@ -24,8 +24,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { this.DependencyGUID = DependencyGUID; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     public static class Paths
@@ -156,7 +155,6 @@ namespace BepInEx.Configuration
         readonly BepInPlugin owner;
         readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        public string ConfigFilePath => path;
 
         public ConfigFile(string path, BepInPlugin owner)
         {

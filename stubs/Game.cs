@@ -243,16 +243,11 @@ public class ValuableDiscoverGraphic : MonoBehaviour
 public class ValuableObject : MonoBehaviour
 {
     public float dollarValueOriginal;
-    public float dollarValueCurrent;
     public bool dollarValueSet;
     public bool discovered;
 
     /// <summary>The value counts from the valuable's first frame on.</summary>
-    void Start()
-    {
-        dollarValueCurrent = dollarValueOriginal;
-        dollarValueSet = true;
-    }
+    void Start() => dollarValueSet = true;
 
     public void Discover(ValuableDiscoverGraphic.State _state) => discovered = true;
 }

@@ -39,7 +39,6 @@ namespace Photon.Realtime
         public string NickName { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
         public bool IsLocal => this == Pun.PhotonNetwork.LocalPlayer;
-        public bool IsMasterClient => this == Pun.PhotonNetwork.MasterClient;
         public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
 
         /// <summary>Merges the given properties into this player's; a null value removes the key.</summary>
@@ -54,7 +53,6 @@ namespace Photon.Realtime
 
     public class Room
     {
-        public string Name { get; internal set; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int PlayerCount => Players.Count;
     }
@@ -106,7 +104,7 @@ namespace Photon.Pun
         /// <summary>Host: joins a room of these players; the first is this client, actors count from 1 and 1 is master.</summary>
         public static void JoinRoom(params string[] nickNames)
         {
-            CurrentRoom = new Room { Name = "Salle" };
+            CurrentRoom = new Room();
             for (int i = 0; i < nickNames.Length; i++) CurrentRoom.Players[i + 1] = new Player(i + 1, nickNames[i]);
             LocalPlayer = CurrentRoom.Players[1];
             MasterClient = LocalPlayer;
@@ -132,6 +130,5 @@ namespace Photon.Pun
     public class PhotonView : MonoBehaviour
     {
         public Player Owner { get; set; }
-        public bool IsMine => Owner == PhotonNetwork.LocalPlayer;
     }
 }

@@ -204,7 +204,7 @@ namespace UnityEngine
 
         static Transform Clone(Transform t, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(t.gameObject.name) { activeSelfValue = t.gameObject.activeSelf, tag = t.gameObject.tag };
+            var go = new GameObject(t.gameObject.name) { activeSelfValue = t.gameObject.activeSelf };
             map[t.gameObject] = go;
             map[t] = go.transform;
             go.transform.localPosition = t.localPosition;
@@ -240,7 +240,6 @@ namespace UnityEngine
         internal bool activeSelfValue = true;
         internal bool kept;
         public Transform transform { get; }
-        public string tag { get; set; } = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -366,8 +365,7 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 eulerAngles => rotation.eulerAngles;
+        public Vector3 localEulerAngles => localRotation.eulerAngles;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
@@ -661,7 +659,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) =>
             Console.WriteLine($"{e.GetType().Name} in {e.TargetSite?.DeclaringType?.Name}.{e.TargetSite?.Name}: {e.Message}");
     }
@@ -791,7 +788,6 @@ namespace UnityEngine
         public Color startColor { get; set; }
         public Color endColor { get; set; }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public class Shader : Object
@@ -841,7 +837,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) { if (HasProperty(property)) values[property] = value; }
         public void SetFloat(string property, float value) { if (HasProperty(property)) values[property] = value; }
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture
         {
@@ -871,7 +866,6 @@ namespace UnityEngine
             pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -924,11 +918,9 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         float[] data;
-        public int samples { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, frequency = frequency, data = new float[lengthSamples * channels] };
+            new AudioClip { name = name, data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] values, int offsetSamples)
         {
