@@ -221,9 +221,13 @@ public class PlayerController : MonoBehaviour
         else if (antiGravityTimer > 0f) velocity = velocity * (1f - dt);
         else velocity += Vector3.down * 9.81f * dt;
         Vector3 step = velocity * dt;
-        // A wall (a box within the step and the body's 0.3 m, at chest height) stops the body.
+        // A wall (a box within the step and the body's 0.3 m, at chest height) stops the body's sideways motion.
         if (Physics.RaycastAll(transform.position + Vector3.up, step, step.magnitude + 0.3f, ~0, QueryTriggerInteraction.Ignore)
-                .Any(h => !h.collider.transform.IsChildOf(transform))) step = velocity = Vector3.zero;
+                .Any(h => !h.collider.transform.IsChildOf(transform)))
+        {
+            step = new Vector3(0f, step.y, 0f);
+            velocity = new Vector3(0f, velocity.y, 0f);
+        }
         Vector3 p = transform.position + step;
         if (p.y <= 0f && velocity.y <= 0f)
         {
