@@ -103,7 +103,7 @@ static class Program
             case "tree":
                 foreach (GameObject root in Engine.Roots)
                     if (rest.Length == 0) Tree(root.transform, 0);
-                    else foreach (Transform t in Walk(root.transform).Where(t => t.name == rest)) Tree(t, 0);
+                    else foreach (Transform t in root.GetComponentsInChildren<Transform>(true).Where(t => t.name == rest)) Tree(t, 0);
                 break;
             default: Console.WriteLine("unknown command: " + cmd); break;
         }
@@ -114,9 +114,6 @@ static class Program
         : s.Contains('.') && float.TryParse(s, NumberStyles.Float, Inv, out float f) ? f
         : s == "true" || s == "false" ? s == "true"
         : (object)s;
-
-    static IEnumerable<Transform> Walk(Transform t) =>
-        new[] { t }.Concat(Enumerable.Range(0, t.childCount).SelectMany(i => Walk(t.GetChild(i))));
 
     static string Show(object o) => o is object[] arr ? "[" + string.Join(", ", arr.Select(Show)) + "]"
         : o is float f ? f.ToString("0.###", Inv) : o is bool b ? (b ? "true" : "false") : Convert.ToString(o, Inv);

@@ -33,7 +33,6 @@ namespace ScalerCore
                 state.original = target.transform.localScale;
             }
             target.transform.localScale = state.original * options.Factor;
-            state.factor = options.Factor;
             state.until = options.Duration > 0f ? Time.time + options.Duration : float.PositiveInfinity;
         }
 
@@ -50,7 +49,7 @@ namespace ScalerCore
     public class ScaleState : MonoBehaviour
     {
         internal Vector3 original;
-        internal float factor, until;
+        internal float until;
 
         void Update()
         {

@@ -856,13 +856,11 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         readonly Color[] pixels;
-        public int width { get; }
-        public int height { get; }
+        readonly int width;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
-            this.height = height;
             pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
