@@ -106,7 +106,8 @@ public class JetpackBehaviour : TrioItemBase
         float max = Plugin.JetpackFuel.Value;
         if (fuel < 0f) fuel = max;
 
-        bool firing = HeldByMe && SemiFunc.InputHold(InputKey.Use) && fuel > 0f;
+        bool holding = HeldByMe && SemiFunc.InputHold(InputKey.Use);
+        bool firing = holding && fuel > 0f;
         if (firing)
         {
             PlayerController player = PlayerController.instance;
@@ -115,9 +116,9 @@ public class JetpackBehaviour : TrioItemBase
                           + Vector3.up * 0.9f).normalized;
             player.AntiGravity(0.3f);
             player.MoveForce(dir, Plugin.JetpackSpeed.Value, 0.1f);
-            fuel -= Time.deltaTime;
+            fuel = Mathf.Max(0f, fuel - Time.deltaTime);
         }
-        else
+        else if (!holding)
         {
             fuel = Mathf.Min(max, fuel + Time.deltaTime * max / 4f);
         }

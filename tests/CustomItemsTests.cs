@@ -107,7 +107,7 @@ public class CustomItemsTests
     }
 
     [Fact]
-    public void JetpackLiftsWhileHeldDrainsItsFuelAndRefills()
+    public void JetpackLiftsWhileHeldStopsWhenEmptyAndRefillsOnRelease()
     {
         World.Load();
         Game.NewRun();
@@ -123,5 +123,14 @@ public class CustomItemsTests
         Assert.False(flame.isPlaying);
         Engine.Run(2f);
         Assert.Equal("Souffleur-Fusée [||||||||||]  maintiens [Utiliser]", World.Screen);
+
+        Game.Use(5f);
+        Engine.Run(3.2f);
+        float empty = PlayerAvatar.instance.transform.position.y;
+        Engine.Run(1.5f);
+        Assert.True(PlayerAvatar.instance.transform.position.y < empty);
+        Assert.Equal("Souffleur-Fusée [..........]  maintiens [Utiliser]", World.Screen);
+        Engine.Run(2.4f);
+        Assert.Equal("Souffleur-Fusée [|||||.....]  maintiens [Utiliser]", World.Screen);
     }
 }
