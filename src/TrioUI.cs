@@ -9,26 +9,6 @@ using UnityEngine.SceneManagement;
 
 namespace TrioMod;
 
-/// <summary>Objet en main : affiche son texte d'état au bas de l'écran
-/// (aucun objet : rien).</summary>
-public class ItemHud : MonoBehaviour
-{
-    GUIStyle style;
-
-    void OnGUI()
-    {
-        TrioItemBase item = TrioItemBase.HeldLocal;
-        if (item == null) return;
-        if (style == null)
-        {
-            style = new GUIStyle(GUI.skin.label)
-                    { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-            style.normal.textColor = new Color(1f, 0.9f, 0.6f);
-        }
-        GUI.Label(new Rect(0f, Screen.height * 0.78f, Screen.width, 30f), item.HudText(), style);
-    }
-}
-
 /// <summary>Cartes fantôme : les joueurs morts reçoivent régulièrement 3 cartes
 /// dont au moins une positive et une négative ; appui sur 1/2/3. L'effet est
 /// diffusé à tout le monde.</summary>

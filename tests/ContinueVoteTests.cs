@@ -38,7 +38,7 @@ public class ContinueVoteTests
     }
 
     [Fact]
-    public void ContinuesRunOutAndComeBackWithANewRun()
+    public void ContinuesRunOutUnlessUnlimitedAndComeBackWithANewRun()
     {
         World.Load();
         Game.NewRun();
@@ -53,6 +53,17 @@ public class ContinueVoteTests
         Game.NewRun();
         Wipe();
         Assert.Contains("(3 restants)", World.Screen);
+
+        World.Load("[1. Vote Continuer]", "Continues max par partie = 0");
+        Game.NewRun();
+        for (int i = 0; i < 4; i++)
+        {
+            Wipe();
+            World.Press(Key.Y);
+        }
+        Wipe();
+        Assert.Contains("TOUTE L'ÉQUIPE EST MORTE !", World.Screen);
+        Assert.Equal(RunManager.Stage.Level, Stage);
     }
 
     [Fact]
@@ -77,22 +88,23 @@ public class ContinueVoteTests
     }
 
     [Fact]
-    public void HostCountsTheRoomsVotesAndTellsTheOthers()
+    public void HostCountsTheRoomsVotesContinuesOnATieAndTellsTheOthers()
     {
         World.Load();
-        PhotonNetwork.JoinRoom("Alice", "Bob", "Carol");
+        PhotonNetwork.JoinRoom("Alice", "Bob", "Carol", "Dan");
         Game.NewRun();
         Wipe();
         World.Press(Key.Y);
         PhotonNetwork.Receive(148, 2, new object[] { false });
+        PhotonNetwork.Receive(148, 3, new object[] { false });
         Engine.Frame();
-        Assert.Contains("(2/3)", World.Screen);
+        Assert.Contains("(3/4)", World.Screen);
         Assert.Equal(RunManager.Stage.Level, Stage);
         Assert.Equal(1, RunManager.instance.mapsLoaded);
 
-        PhotonNetwork.Receive(148, 3, new object[] { true });
+        PhotonNetwork.Receive(148, 4, new object[] { true });
         Assert.Equal(2, RunManager.instance.mapsLoaded);
-        Assert.Equal(new byte[] { 147, 149, 149, 149, 150 }, PhotonNetwork.Sent.Select(e => e.code));
+        Assert.Equal(new byte[] { 147, 149, 149, 149, 149, 150 }, PhotonNetwork.Sent.Select(e => e.code));
         Assert.All(PhotonNetwork.Sent, e => Assert.Equal(ReceiverGroup.Others, e.receivers));
     }
 

@@ -38,6 +38,10 @@ public class GhostCardsTests
         Assert.Contains("Fantôme : nouvelles cartes dans 45 s", World.Screen);
         Engine.Run(45.1f);
         Assert.Contains("Fantôme : choisis une carte !", World.Screen);
+        string second = Regex.Match(Engine.Labels.Where(l => l.StartsWith("<b>[")).ElementAt(1), "<color=#\\w+>(.+?)</color>").Groups[1].Value;
+        World.Press(Key.Digit2);
+        Engine.Run(0.5f);
+        Assert.Contains($"Alice (fantôme) a lancé : {second}  —  ", World.Screen);
     }
 
     [Fact]

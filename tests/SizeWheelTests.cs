@@ -33,7 +33,11 @@ public class SizeWheelTests
         var sent = (object[])PhotonNetwork.Sent.Single(e => e.code == 152).content;
         Assert.Equal(new object[] { 1, "Alice" }, sent.Take(2));
         Engine.Run(6.2f);
-        Assert.True(PlayerSizeSync.WheelSize > 0f);
+        string[] names = { "FOURMI", "SOURIS", "PETIT", "NORMAL", "GRAND", "COSTAUD", "COLOSSE", "GÉANT" };
+        float[] factors = { 0.5f, 0.65f, 0.8f, 1f, 1.1f, 1.25f, 1.4f, 1.5f };
+        int idx = (int)sent[2];
+        Assert.Equal(factors[idx], PlayerSizeSync.WheelSize);
+        Assert.Contains($"Alice : {names[idx]} (x{factors[idx]:0.##}) !", World.Screen);
         Assert.Equal(PlayerSizeSync.WheelSize, PlayerAvatar.instance.transform.localScale.x, 3);
         Assert.Equal(PlayerSizeSync.WheelSize, PhotonNetwork.LocalPlayer.CustomProperties["trio.size"]);
     }
