@@ -41,6 +41,8 @@ public class ChristmasCart : MonoBehaviour
     // Ampoules clignotantes colorées
     private readonly System.Collections.Generic.List<Material> bulbMats = new();
     private readonly System.Collections.Generic.List<Color> bulbBase = new();
+    // Tous les matériaux créés par MakePart, libérés à la destruction
+    private readonly System.Collections.Generic.List<Material> partMats = new();
 
     internal static void Decorate(PhysGrabCart cart)
     {
@@ -152,6 +154,7 @@ public class ChristmasCart : MonoBehaviour
         mat.mainTexture = null;
         SetColor(mat, color, emissive ? 1.6f : 0f);
         mr.sharedMaterial = mat;
+        partMats.Add(mat);
         return mat;
     }
 
@@ -187,7 +190,7 @@ public class ChristmasCart : MonoBehaviour
 
     private void OnDestroy()
     {
-        foreach (var m in bulbMats)
+        foreach (var m in partMats)
             if (m != null) Object.Destroy(m);
     }
 }

@@ -59,6 +59,8 @@ public class ChristmasCart : MonoBehaviour
     /// </summary>
     readonly List<Material> bulbMats = new List<Material>();
     readonly List<Color> bulbBase = new List<Color>();
+    /// <summary>Every material Part created, so OnDestroy can free them all.</summary>
+    readonly List<Material> partMats = new List<Material>();
     /// <summary>
     /// Static, so each mesh is generated once and shared by every decorated cart.
     /// </summary>
@@ -362,6 +364,7 @@ public class ChristmasCart : MonoBehaviour
         if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", emissive ? 0.8f : 0.25f);
         SetColor(mat, color, emissive ? 1.6f : 0f);
         rend.sharedMaterial = mat;
+        partMats.Add(mat);
         return mat;
     }
 
@@ -466,7 +469,7 @@ public class ChristmasCart : MonoBehaviour
 
     void OnDestroy()
     {
-        // Destroys the bulb and star materials created by Part when the decoration goes away.
-        foreach (Material m in bulbMats) if (m != null) Object.Destroy(m);
+        // Destroys every material created by Part when the decoration goes away.
+        foreach (Material m in partMats) if (m != null) Object.Destroy(m);
     }
 }

@@ -57,7 +57,7 @@ namespace TrioMod
         {
             // The second HasCharacter argument also searches the font's fallback assets, so the ♥
             // glyph is used whenever any of them has it.
-            string heart = t != null && t.font != null && t.font.HasCharacter('♥', true) ? "♥" : "&lt;3";
+            string heart = t != null && t.font != null && t.font.HasCharacter('♥', true) ? "♥" : "<3";
             return heart + " " + name + " " + heart;
         }
 

@@ -66,7 +66,7 @@ public class PinkNameTests
         Engine.Run(1.1f);
 
         Assert.Equal("♥ PINK_GUEST ♥", Tag("PINK_GUEST").text);
-        Assert.Equal("&lt;3 Bob &lt;3", Tag("Bob").text);
+        Assert.Equal("<3 Bob <3", Tag("Bob").text);
         Assert.Equal(new[] { "TrioMod Cœurs", "TrioMod Trace" }, Effects("Bob"));
 
         World.Player("Bob").steamID = "76561198000000002";
