@@ -79,7 +79,7 @@ public class ContinueVote : MonoBehaviour {
         endTime = Time.time + dur;
         continuesLeft = max > 0 ? max - ContinuesUsed : -1;
 
-        if (Multi) Raise(147, new object[] { dur, continuesLeft }, ReceiverGroup.Others);
+        if (Multi) Raise(EvStart, new object[] { dur, continuesLeft }, ReceiverGroup.Others);
         Plugin.Log.LogInfo("Toute l'équipe est morte : vote lancé.");
         return true;
     }
@@ -101,7 +101,7 @@ public class ContinueVote : MonoBehaviour {
         }
         total = CountPlayers();
 
-        if (Multi) Raise(149, new object[] { yes, no, total }, ReceiverGroup.Others);
+        if (Multi) Raise(EvTally, new object[] { yes, no, total }, ReceiverGroup.Others);
         if (votes.Count >= total) HostResolve();
     }
 
@@ -110,7 +110,7 @@ public class ContinueVote : MonoBehaviour {
         resolving = true;
         bool cont = votes.Count == 0 ? Plugin.VoteDefaultContinue.Value : yes >= no;
 
-        if (Multi) Raise(150, new object[] { cont }, ReceiverGroup.Others);
+        if (Multi) Raise(EvEnd, new object[] { cont }, ReceiverGroup.Others);
         ShowResult(cont);
         active = false;
 
@@ -155,7 +155,7 @@ public class ContinueVote : MonoBehaviour {
             int actor = Multi ? PhotonNetwork.LocalPlayer.ActorNumber : 0;
             HostReceiveVote(actor, cont);
         } else {
-            Raise(148, new object[] { cont }, ReceiverGroup.MasterClient);
+            Raise(EvCast, new object[] { cont }, ReceiverGroup.MasterClient);
         }
     }
 
@@ -171,11 +171,11 @@ public class ContinueVote : MonoBehaviour {
     // Événements réseau :
 
     private void OnEvent(EventData ev) {
-        if (ev.Code < 147 || ev.Code > 150) return;
+        if (ev.Code < EvStart || ev.Code > EvEnd) return;
         object[] data = ev.CustomData as object[];
 
         switch (ev.Code) {
-            case 147: // démarrage : (durée restante, continues restants)
+            case EvStart: // démarrage : (durée restante, continues restants)
                 if (IsHost) return;
                 active = true;
                 myVote = null;
@@ -184,15 +184,15 @@ public class ContinueVote : MonoBehaviour {
                 endTime = Time.time + (float)data[0];
                 continuesLeft = (int)data[1];
                 break;
-            case 148: // vote d'un client : (bool continuer)
+            case EvCast: // vote d'un client : (bool continuer)
                 if (IsHost) HostReceiveVote(ev.Sender, (bool)data[0]);
                 break;
-            case 149: // tally : (oui, non, total)
+            case EvTally: // tally : (oui, non, total)
                 yes = (int)data[0];
                 no = (int)data[1];
                 total = (int)data[2];
                 break;
-            case 150: // résolution : (bool continuer)
+            case EvEnd: // résolution : (bool continuer)
                 active = false;
                 ShowResult((bool)data[0]);
                 break;
