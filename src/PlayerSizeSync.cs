@@ -78,10 +78,7 @@ namespace TrioMod
             {
                 return;
             }
-            Photon.Realtime.Player lp = PhotonNetwork.LocalPlayer;
-            Hashtable h = new Hashtable();
-            h.Add(Key, want);
-            lp.SetCustomProperties(h);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { Key, want } });
             published = want;
         }
 
@@ -114,8 +111,7 @@ namespace TrioMod
             {
                 return;
             }
-            List<PlayerAvatar> all = gd.PlayerList;
-            foreach (PlayerAvatar avatar in all)
+            foreach (PlayerAvatar avatar in gd.PlayerList)
             {
                 if (avatar == null || avatar.isDisabled)
                 {
@@ -151,7 +147,7 @@ namespace TrioMod
                 {
                     continue;
                 }
-                ScaleOptions opt = (want > 1f ? ScaleOptions.Growth : ScaleOptions.Default);
+                ScaleOptions opt = want > 1f ? ScaleOptions.Growth : ScaleOptions.Default;
                 opt.Factor = want;
                 opt.Duration = 0f;
                 // Pas de rebond, de flash ni de secousse de caméra.
@@ -160,7 +156,7 @@ namespace TrioMod
                 opt.SuppressCameraShake = true;
                 // Le SpeedFactor de l'option est amorti vers 1.
                 opt.SpeedFactor = Mathf.Lerp(1f, opt.SpeedFactor, 0.4f);
-                opt.AllowedTargets = (ScaleTargets)(0x01 | 0x02 | 0x04 | 0x08);
+                opt.AllowedTargets = ScaleTargets.Physical | ScaleTargets.Tumble | ScaleTargets.PunchDetection | ScaleTargets.PunchEffects;
                 ScaleManager.ForceApply(avatar.gameObject, opt);
                 applied[avatar] = want;
             }

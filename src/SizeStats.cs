@@ -88,8 +88,7 @@ namespace TrioMod
                 }
                 var grabber = p.physGrabber;
                 float desired = StrengthMult(PlayerSizeSync.Wanted(p));
-                float applied;
-                if (!strengthMult.TryGetValue(grabber, out applied))
+                if (!strengthMult.TryGetValue(grabber, out float applied))
                 {
                     applied = 1f;
                 }
