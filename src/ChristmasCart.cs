@@ -157,14 +157,14 @@ public class ChristmasCart : MonoBehaviour
             new Vector3(b.min.x, railTop, b.min.z), new Vector3(b.max.x, railTop, b.min.z),
             new Vector3(b.max.x, railTop, b.max.z), new Vector3(b.min.x, railTop, b.max.z)
         };
-        Vector3 cc_ = new Vector3(b.center.x, railTop, b.center.z);
+        Vector3 rimCentre = new Vector3(b.center.x, railTop, b.center.z);
         // Declared outside the side loop so bulb colours continue around the cart rather than
         // restarting on each side.
         int bulbIdx = 0;
         for (int i = 0; i < 4; i++)
         {
             Vector3 C1 = corners[i], C2 = corners[(i + 1) % 4];
-            Vector3 q1 = C1 - cc_; q1.y = 0f; Vector3 q2 = C2 - cc_; q2.y = 0f;
+            Vector3 q1 = C1 - rimCentre; q1.y = 0f; Vector3 q2 = C2 - rimCentre; q2.y = 0f;
             // Extrémités du côté, poussées vers l'extérieur en diagonale.
             Vector3 A = C1 + new Vector3(Mathf.Sign(q1.x), 0f, Mathf.Sign(q1.z)) * outset;
             // The signs of each corner's offset from the centre push it outward on both axes, so
@@ -208,7 +208,7 @@ public class ChristmasCart : MonoBehaviour
         // corners[2] is the max.x/max.z corner; the base is then moved inward by 12% of the tree
         // height toward the rim centre.
         Vector3 treeCorner = corners[2];
-        Vector3 inward = cc_ - treeCorner; inward.y = 0f; inward.Normalize();
+        Vector3 inward = rimCentre - treeCorner; inward.y = 0f; inward.Normalize();
         Vector3 treeBase = treeCorner + inward * treeH * 0.12f;
         cc.BuildTree(deco.transform, treeBase, treeH, vanilla);
 
@@ -261,16 +261,16 @@ public class ChristmasCart : MonoBehaviour
 
         // Étages de branches en cônes, du plus large au plus étroit
         float[] sizes = { 0.36f, 0.30f, 0.23f, 0.15f };
-        float[] heights = { 0.10f, 0.30f, 0.50f, 0.68f };
-        float[] ys = { 0.32f, 0.30f, 0.26f, 0.26f };
+        float[] tierBases = { 0.10f, 0.30f, 0.50f, 0.68f };
+        float[] tierHeights = { 0.32f, 0.30f, 0.26f, 0.26f };
         // Seeded with the component's instance ID, so bulb jitter and the starting colour are
         // fixed per instance and differ between carts.
         System.Random rnd = new System.Random(GetInstanceID());
         int bulbIdx = rnd.Next(BulbColors.Length);
         for (int t = 0; t < sizes.Length; t++)
         {
-            float w = sizes[t] * h, y = heights[t] * h;
-            float th = ys[t] * h;
+            float w = sizes[t] * h, y = tierBases[t] * h;
+            float th = tierHeights[t] * h;
             // The cone mesh has base radius 0.5 and height 1, so this scale yields radius w and
             // height th with the base at y; for h = 0.44 the lowest tier has radius ≈ 0.158 and
             // height ≈ 0.141. Each tier turns another 37° to stagger its facets.
@@ -308,12 +308,12 @@ public class ChristmasCart : MonoBehaviour
         for (int k = 0; k < seg; k++)
             Segment(parent, spiral(k / (float)seg), spiral((k + 1) / (float)seg), h * 0.012f, Gold, baseMat);
         // Étoile dorée dressée au sommet
-        Material star = Part(null, parent, b + Vector3.up * h * 1.0f, Vector3.one * h * 0.16f, Quaternion.identity, Gold, baseMat, true, StarMesh());
+        Material starMat = Part(null, parent, b + Vector3.up * h * 1.0f, Vector3.one * h * 0.16f, Quaternion.identity, Gold, baseMat, true, StarMesh());
         // Part always returns a new material and has just parented the star last, so the final
         // child is the star.
-        this.star = star != null ? parent.GetChild(parent.childCount - 1) : null;
+        star = starMat != null ? parent.GetChild(parent.childCount - 1) : null;
         // The star shares the blink cycle with the bulbs, using Gold as its base colour.
-        bulbMats.Add(star); bulbBase.Add(Gold);
+        bulbMats.Add(starMat); bulbBase.Add(Gold);
     }
 
     Transform star;
