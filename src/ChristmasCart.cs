@@ -8,7 +8,6 @@
  * pattern every half second.
  */
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 

@@ -10,8 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using ExitGames.Client.Photon;

@@ -5,7 +5,6 @@
  * kept per object for the whole level, so an object that leaves the list still counts toward both
  * sums. The cache is cleared on each scene load.
  */
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;

@@ -10,10 +10,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using System;
-using REPOLib.Modules;
-using REPOLib.Extensions;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

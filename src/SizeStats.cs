@@ -4,8 +4,6 @@
  * throw strength on this client. Both read the size from PlayerSizeSync.Wanted. The per-grabber
  * dictionary lets it swap multipliers without knowing the base strengths.
  */
-using HarmonyLib;
-using REPOLib.Modules;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,6 +1,4 @@
-// Stand-in for the REPOLib mod (REPOLib.Modules, REPOLib.Extensions): not the real mod; registers an item into the game's shop.
-using UnityEngine;
-
+// Stand-in for the REPOLib mod (REPOLib.Modules): not the real mod; registers an item into the game's shop.
 namespace REPOLib.Modules
 {
     public static class Items
@@ -17,10 +15,4 @@ namespace REPOLib.Modules
             return item;
         }
     }
-}
-
-namespace REPOLib.Extensions
-{
-    /// <summary>Plugin.cs imports this namespace and calls nothing in it.</summary>
-    public static class ItemExtensions { }
 }
